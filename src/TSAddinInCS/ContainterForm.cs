@@ -9,7 +9,6 @@ using System.Printing;
 using System.Security.Policy;
 using TSAddinInCS.PrintingHelper;
 using System.Drawing.Printing;
-using TSAddinInCS.TSPrinterSettings;
 
 namespace TSAddinInCS
 {

@@ -924,7 +924,7 @@ namespace TSAddinInCS
             }
         }
 
-        private bool IsPagePrintSelected(int currentPrintingPage, string printRange)
+        internal static bool IsPagePrintSelected(int currentPrintingPage, string printRange)
         {
             // An empty or null range means that every page is printed.
             if (printRange == null || printRange.Equals("")) return true;

@@ -7,7 +7,6 @@ using System.Printing;
 using System.Windows.Xps;
 using System.Printing.Interop;
 using System.Windows.Controls;
-using PDFRenderer;
 using System.Windows.Threading;
 namespace TSAddinInCS
 {
@@ -480,7 +479,7 @@ namespace TSAddinInCS
                 Key.SetValue("LoggingEnabled", 1);
                 // The log path is written together with the flag, so a reader of Path sees it only
                 // while logging is on.
-                Key.SetValue("Path", frmMain.installdir("tsprintclient.ini"));
+                Key.SetValue("Path", ServerCommunication.GetInstallDirectory("tsprintclient.ini"));
             }
             else
             {

@@ -1,6 +1,5 @@
 using System;
 using UniCliComInterfaces;
-using TSCommUtils;
 using Microsoft.Win32;
 using System.Diagnostics;
 using TWLogging;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using UniCliComInterfaces;
-using ServerProtocol;
 using TWLogging;
 
 namespace TSUniCli

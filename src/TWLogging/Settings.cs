@@ -1,5 +1,4 @@
 using TWSharedModules;
-using RSAEncDec;
 
 namespace TWLogging
 {
