@@ -6,9 +6,9 @@
 //   file CHANNEL PATH                           a PDF-channel file package
 //   reg KEY NAME VALUE                          a value under HKCU (dword:N for a number)
 //   wait SECONDS
-// Message parts: u8:N u16:N i32:N u32:N, wstr:TEXT ([u32 length][UTF-16]), str:TEXT ([u32 length][UTF-8]),
+// Message parts (%20 for a space): u8:N u16:N i32:N u32:N, wstr:TEXT ([u32 length][UTF-16]), str:TEXT ([u32 length][UTF-8]),
 // wtext:TEXT (UTF-16), file:PATH (the bytes), blob:PATH ([u32 length][bytes]),
-// logfont:FACE ([i32 60][LOGFONT]), devmode:orientation=2,copies=2,papersize=9 (a DEVMODE).
+// logfont:FACE ([i32 60][LOGFONT]), devmode:orientation=2,copies=2,papersize=9 (a 220-byte DEVMODE).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -134,7 +134,7 @@ namespace TSAddinExample
             foreach (string part in parts)
             {
                 string kind = part.Substring(0, part.IndexOf(':'));
-                string value = part.Substring(kind.Length + 1);
+                string value = Uri.UnescapeDataString(part.Substring(kind.Length + 1));
                 switch (kind)
                 {
                     case "u8": writer.Write(byte.Parse(value)); break;
@@ -181,13 +181,13 @@ namespace TSAddinExample
         }
 
         /// <summary>
-        /// A 216-byte DEVMODE as MetafilePrinter.DEVMODE lays it out, with the given fields set.
+        /// A 220-byte DEVMODE as MetafilePrinter.DEVMODE lays it out, with the given fields set.
         /// </summary>
         static byte[] DevMode(string fields)
         {
-            byte[] devMode = new byte[216];
+            byte[] devMode = new byte[220];
             BitConverter.GetBytes((short)0x0401).CopyTo(devMode, 64);
-            BitConverter.GetBytes((short)216).CopyTo(devMode, 68);
+            BitConverter.GetBytes((short)220).CopyTo(devMode, 68);
             int dmFields = 0;
             foreach (string field in fields.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -246,6 +246,9 @@ namespace TSAddinExample
             }
             if (bytes.Length == 4)
                 return "int32 " + BitConverter.ToInt32(bytes, 0);
+            if (bytes.Length == 220 && BitConverter.ToInt16(bytes, 68) == 220)
+                return "DEVMODE device=" + Encoding.ASCII.GetString(bytes, 0, 64).TrimEnd('\0') + " orientation=" + BitConverter.ToInt16(bytes, 76) +
+                    " paper=" + BitConverter.ToInt16(bytes, 78) + " form=" + Encoding.ASCII.GetString(bytes, 102, 64).TrimEnd('\0') + " copies=" + BitConverter.ToInt16(bytes, 86);
             if (bytes.Length >= 2 && bytes.Length % 2 == 0 && bytes[1] == 0 && bytes[0] != 0)
                 return Encoding.Unicode.GetString(bytes);
             if (bytes.All(b => b >= 0x20 && b < 0x7f))

@@ -139,7 +139,7 @@ namespace TSAddinInCS.EMFSupport
 
             if (File.Exists(strFontCacheFile) == false) return new Hashtable();
 
-            XmlTextReader xmlFontData = new XmlTextReader(strFontCacheFile);
+            XmlTextReader xmlFontData = new XmlTextReader(File.OpenRead(strFontCacheFile));
             xmlFontData.XmlResolver = null;
             Hashtable hsFontCache = new Hashtable();
             string fontID = "";

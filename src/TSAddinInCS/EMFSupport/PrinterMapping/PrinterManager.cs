@@ -35,45 +35,61 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
         /// </summary>
         private const int DM_IN_PROMPT = 4;
 
+        /// <summary>
+        /// Printer mapping asks from several threads at once; Mono's printing services are not
+        /// safe for that, so the questions go one at a time.
+        /// </summary>
+        private static readonly object printerLock = new object();
+
         private static PrinterSettings GetPrinterSettings(string printerName)
         {
-            PrinterSettings printerSettings = new PrinterSettings();
-            printerSettings.PrinterName = printerName;
-            return printerSettings.IsValid ? printerSettings : null;
+            foreach (string installed in PrinterSettings.InstalledPrinters)
+            {
+                if (installed.Equals(printerName))
+                {
+                    PrinterSettings printerSettings = new PrinterSettings();
+                    printerSettings.PrinterName = printerName;
+                    return printerSettings;
+                }
+            }
+            return null;
         }
 
         internal static byte[] GetPrinterCapabilities(string printerName)
         {
-            PrinterSettings ps = GetPrinterSettings(printerName);
-            if (ps == null)
-                return new byte[0];
-
-            return WriteXml("PrinterCapabilities", printerName, writer =>
+            lock (printerLock)
             {
-                WritePapers(writer, ps, null);
-                writer.WriteStartElement("Sources");
-                foreach (PaperSource source in ps.PaperSources)
+                PrinterSettings ps = GetPrinterSettings(printerName);
+                if (ps == null)
+                    return new byte[0];
+
+                return WriteXml("PrinterCapabilities", printerName, writer =>
                 {
-                    writer.WriteStartElement("Source");
-                    writer.WriteAttributeString("name", source.SourceName);
-                    writer.WriteAttributeString("kind", source.RawKind.ToString());
+                    WritePapers(writer, ps, null);
+                    writer.WriteStartElement("Sources");
+                    foreach (PaperSource source in ps.PaperSources)
+                    {
+                        writer.WriteStartElement("Source");
+                        writer.WriteAttributeString("name", source.SourceName);
+                        writer.WriteAttributeString("kind", source.RawKind.ToString());
+                        writer.WriteEndElement();
+                    }
                     writer.WriteEndElement();
-                }
-                writer.WriteEndElement();
-                writer.WriteStartElement("Resolutions");
-                foreach (PrinterResolution resolution in ps.PrinterResolutions)
-                {
-                    writer.WriteStartElement("Resolution");
-                    writer.WriteAttributeString("kind", resolution.Kind.ToString());
-                    writer.WriteAttributeString("x", resolution.X.ToString());
-                    writer.WriteAttributeString("y", resolution.Y.ToString());
+                    writer.WriteStartElement("Resolutions");
+                    foreach (PrinterResolution resolution in ps.PrinterResolutions)
+                    {
+                        writer.WriteStartElement("Resolution");
+                        writer.WriteAttributeString("kind", resolution.Kind.ToString());
+                        writer.WriteAttributeString("x", resolution.X.ToString());
+                        writer.WriteAttributeString("y", resolution.Y.ToString());
+                        writer.WriteEndElement();
+                    }
                     writer.WriteEndElement();
-                }
-                writer.WriteEndElement();
-                writer.WriteElementString("Color", ps.SupportsColor.ToString());
-                writer.WriteElementString("Duplex", ps.CanDuplex.ToString());
-                writer.WriteElementString("Copies", ps.MaximumCopies.ToString());
-            });
+                    writer.WriteElementString("Color", ps.SupportsColor.ToString());
+                    writer.WriteElementString("Duplex", ps.CanDuplex.ToString());
+                    writer.WriteElementString("Copies", ps.MaximumCopies.ToString());
+                });
+            }
         }
 
         /// <summary>
@@ -81,20 +97,26 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
         /// </summary>
         internal static byte[] GetPaperInfo(string printerName, ref byte[] paperListBytes)
         {
-            PrinterSettings ps = GetPrinterSettings(printerName);
-            if (ps == null)
-                return new byte[0];
+            lock (printerLock)
+            {
+                PrinterSettings ps = GetPrinterSettings(printerName);
+                if (ps == null)
+                    return new byte[0];
 
-            List<string> paperNames = new List<string>(Encoding.Unicode.GetString(paperListBytes).TrimEnd('\0').Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
-            return WriteXml("PaperInfo", printerName, writer => WritePapers(writer, ps, paperNames.Count > 0 ? paperNames : null));
+                List<string> paperNames = new List<string>(Encoding.Unicode.GetString(paperListBytes).TrimEnd('\0').Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
+                return WriteXml("PaperInfo", printerName, writer => WritePapers(writer, ps, paperNames.Count > 0 ? paperNames : null));
+            }
         }
 
         internal static byte[] GetPrinterDefaultDevMode(string printerName)
         {
-            PrinterSettings ps = GetPrinterSettings(printerName);
-            if (ps == null)
-                return new byte[0];
-            return DevModeToBytes(DevModeFromSettings(ps));
+            lock (printerLock)
+            {
+                PrinterSettings ps = GetPrinterSettings(printerName);
+                if (ps == null)
+                    return new byte[0];
+                return DevModeToBytes(DevModeFromSettings(ps));
+            }
         }
 
         /// <summary>
@@ -103,34 +125,40 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
         /// </summary>
         internal static byte[] GetPrinterDocumentProperties(string printerName, byte[] devMode, int devModeType, int devModeFlag)
         {
-            ZalvaTra.Instance.Debug("GetPrinterDocumentProperties, printerName: " + printerName + ", type: " + devModeType + ", flag: " + devModeFlag);
-            PrinterSettings ps = GetPrinterSettings(printerName);
-            if (ps == null)
-                return new byte[0];
-
-            MetafilePrinter.DEVMODE dm = DevModeFromSettings(ps);
-            if (devMode != null && devMode.Length > 0)
-                ApplyDevMode(DevModeFromBytes(devMode), dm);
-
-            if ((devModeFlag & DM_IN_PROMPT) != 0)
+            lock (printerLock)
             {
-                ApplyToSettings(dm, ps);
-                Form owner = new Form();
-                owner.TopMost = true;
-                PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
-                ApplyDevMode(DevModeFromSettings(ps), dm);
+                ZalvaTra.Instance.Debug("GetPrinterDocumentProperties, printerName: " + printerName + ", type: " + devModeType + ", flag: " + devModeFlag);
+                PrinterSettings ps = GetPrinterSettings(printerName);
+                if (ps == null)
+                    return new byte[0];
+
+                MetafilePrinter.DEVMODE dm = DevModeFromSettings(ps);
+                if (devMode != null && devMode.Length > 0)
+                    ApplyDevMode(DevModeFromBytes(devMode), dm);
+
+                if ((devModeFlag & DM_IN_PROMPT) != 0)
+                {
+                    ApplyToSettings(dm, ps);
+                    Form owner = new Form();
+                    owner.TopMost = true;
+                    PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
+                    ApplyDevMode(DevModeFromSettings(ps), dm);
+                }
+                return DevModeToBytes(dm);
             }
-            return DevModeToBytes(dm);
         }
 
         internal static void GetPrinterDeviceProperties(string printerName, int devModeType, int devModeFlag)
         {
-            PrinterSettings ps = GetPrinterSettings(printerName);
-            if (ps == null)
-                return;
-            Form owner = new Form();
-            owner.TopMost = true;
-            PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
+            lock (printerLock)
+            {
+                PrinterSettings ps = GetPrinterSettings(printerName);
+                if (ps == null)
+                    return;
+                Form owner = new Form();
+                owner.TopMost = true;
+                PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
+            }
         }
 
         private static byte[] WriteXml(string root, string printerName, Action<XmlWriter> writeContent)
@@ -168,7 +196,7 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
 
         private static short ToTenthsOfMillimetre(int hundredthsOfInch)
         {
-            return (short)Math.Round(hundredthsOfInch * 0.254);
+            return (short)Math.Round(hundredthsOfInch * 2.54);
         }
 
         private static MetafilePrinter.DEVMODE DevModeFromSettings(PrinterSettings ps)
