@@ -107,7 +107,7 @@ namespace TSAddinInCS
             Key = Registry.CurrentUser.OpenSubKey("Software").OpenSubKey("QuaroRio", true);
             if (Key == null)
             {
-                Key = Registry.CurrentUser.CreateSubKey("Software" + @"\TerminalWorks");
+                Key = Registry.CurrentUser.CreateSubKey("Software\\QuaroRio");
             }
             Key.SetValue("DefaultPrintasImage", key);
             Key.Close();
