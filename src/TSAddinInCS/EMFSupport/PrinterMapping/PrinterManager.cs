@@ -43,16 +43,18 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
 
         private static PrinterSettings GetPrinterSettings(string printerName)
         {
-            foreach (string installed in PrinterSettings.InstalledPrinters)
+            try
             {
-                if (installed.Equals(printerName))
-                {
-                    PrinterSettings printerSettings = new PrinterSettings();
-                    printerSettings.PrinterName = printerName;
-                    return printerSettings;
-                }
+                PrinterSettings printerSettings = new PrinterSettings();
+                // Mono throws here for a printer that is not installed.
+                printerSettings.PrinterName = printerName;
+                return printerSettings.IsValid ? printerSettings : null;
             }
-            return null;
+            catch (Exception ex)
+            {
+                ZalvaTra.Instance.Debug("PrinterManager, printer " + printerName + ": " + ex.Message);
+                return null;
+            }
         }
 
         internal static byte[] GetPrinterCapabilities(string printerName)
