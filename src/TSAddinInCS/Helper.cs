@@ -148,7 +148,7 @@ namespace TSAddinInCS
                    Marshal.WriteInt32(intPtr, 0, newbyte.Length);
 
                    //Write the data from the start of the buffer
-                   Marshal.Copy(newbyte, 0, new IntPtr(intPtr.ToInt32()), newbyte.Length);
+                   Marshal.Copy(newbyte, 0, new IntPtr(intPtr.ToInt64()), newbyte.Length);
                     
                    //Send Data through Citrix Channel
                     TSPrintAddin.SendData(intPtr, multiplebyte.Length);
@@ -170,7 +170,7 @@ namespace TSAddinInCS
                         byte[] newbytes = Data;
                         IntPtr intPtr1 = Marshal.AllocHGlobal(newbytes.Length);
                         Marshal.WriteInt32(intPtr1, 0, newbytes.Length);
-                        Marshal.Copy(newbytes, 0, new IntPtr(intPtr1.ToInt32()), newbytes.Length);
+                        Marshal.Copy(newbytes, 0, new IntPtr(intPtr1.ToInt64()), newbytes.Length);
                         TSPrintAddin.SendData(intPtr1, Data.Length);
                     }
                 }

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EmfParser;
+using TSUniCli;
+using Xunit;
+
+namespace TSAddinInCS.Tests
+{
+    public class LibraryTests : AddinTest
+    {
+        private static Bitmap Solid(Color color, int size = 4)
+        {
+            Bitmap bitmap = new Bitmap(size, size, PixelFormat.Format24bppRgb);
+            bitmap.SetResolution(96, 96);
+            using (Graphics g = Graphics.FromImage(bitmap))
+                g.Clear(color);
+            return bitmap;
+        }
+
+        [Theory]
+        [InlineData(PixelFormat.Format1bppIndexed)]
+        [InlineData(PixelFormat.Format8bppIndexed)]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        [InlineData(PixelFormat.Format32bppPArgb)]
+        public void Converter_turns_a_page_image_into_each_page_format(PixelFormat format)
+        {
+            Bitmap light = Solid(Color.FromArgb(230, 230, 230));
+            Bitmap dark = Solid(Color.FromArgb(20, 20, 20));
+
+            Bitmap lightConverted = EMFUtil.ConvertToPixelFormat(light, format);
+            Bitmap darkConverted = EMFUtil.ConvertToPixelFormat(dark, format);
+
+            Assert.Equal(format, lightConverted.PixelFormat);
+            Assert.True(lightConverted.GetPixel(1, 1).GetBrightness() > 0.8f);
+            Assert.True(darkConverted.GetPixel(1, 1).GetBrightness() < 0.2f);
+        }
+
+        [Fact]
+        public void Converter_grayscale_weighs_the_colour_channels()
+        {
+            Bitmap gray = Converter.ColorToGrayscale(Solid(Color.FromArgb(0, 0, 255)));
+
+            Assert.Equal(PixelFormat.Format8bppIndexed, gray.PixelFormat);
+            Assert.InRange(gray.GetPixel(0, 0).R, 74, 78);
+        }
+
+        /// <summary>
+        /// EMFUtil's compressed page: [int32 table size][13-byte entry, header bytes, JPEG][page
+        /// without the pixels]; the entry says where the pixels go back.
+        /// </summary>
+        [Theory]
+        [InlineData(24, 52)]
+        [InlineData(32, 52 + 12)]
+        public void DecryptEmfEmf_puts_the_decoded_picture_back_into_the_page(byte bitsPerPixel, int pixelPartLength)
+        {
+            byte[] page = File.ReadAllBytes(Path.Combine(DataFolder, "page1.emf"));
+            MemoryStream jpeg = new MemoryStream();
+            Solid(Color.Red, 2).Save(jpeg, ImageFormat.Jpeg);
+            byte[] recordHeader = Enumerable.Range(1, 18).Select(b => (byte)b).ToArray();
+            byte[] imageData = Concat(recordHeader, jpeg.ToArray());
+            int insertAt = 88;
+            byte[] entry = Concat(BitConverter.GetBytes(insertAt), BitConverter.GetBytes(imageData.Length), new[] { bitsPerPixel }, BitConverter.GetBytes(0), imageData);
+            byte[] compressed = Concat(BitConverter.GetBytes(entry.Length), entry, page);
+
+            byte[] restored = new EMFUtil().DecryptEmfEmf(compressed);
+
+            Assert.Equal(page, new EMFUtil().DecryptEmfEmf(Concat(new byte[4], page)));
+            Assert.Equal(page.Length + 18 + pixelPartLength, restored.Length);
+            Assert.Equal(page.Take(insertAt), restored.Take(insertAt));
+            Assert.Equal(recordHeader, restored.Skip(insertAt).Take(18));
+            Assert.Equal(2, BitConverter.ToInt32(restored, insertAt + 18));
+            Assert.Equal(bitsPerPixel, BitConverter.ToInt16(restored, insertAt + 28));
+            Assert.Equal(page.Skip(insertAt), restored.Skip(insertAt + 18 + pixelPartLength));
+        }
+
+        [Fact]
+        public void TrueType_names_are_read_and_renamed_in_a_copy()
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "rename-test.ttf");
+            File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", copy, true);
+            string name = "";
+            string oldName = "";
+            string newName = "";
+
+            TTFFontRenameUtil.GetFontName(copy, ref name);
+            TTFFontRenameUtil.GenerateFontName(copy, ref oldName, ref newName);
+            string renamed = "";
+            TTFFontRenameUtil.GetFontName(copy, ref renamed);
+
+            Assert.Equal("DejaVu Sans", name);
+            Assert.Equal("DejaVu Sans", oldName);
+            Assert.Equal(name.Length, newName.Length);
+            Assert.NotEqual(name, newName);
+            Assert.Equal(newName, renamed);
+            File.Delete(copy);
+        }
+
+        [Fact]
+        public void TsDispatcher_runs_on_the_owning_thread_and_keeps_one_per_thread()
+        {
+            TsDispatcher dispatcher = TsDispatcher.MakeDispatcher();
+            int ranOn = -1;
+            TsDispatcher other = null;
+
+            dispatcher.Invoke(new Action<int>(v => ranOn = Thread.CurrentThread.ManagedThreadId + v), 0);
+            Thread thread = new Thread(() => other = TsDispatcher.MakeDispatcher());
+            thread.Start();
+            thread.Join();
+
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, ranOn);
+            Assert.Same(dispatcher, TsDispatcher.MakeDispatcher());
+            Assert.NotSame(dispatcher, other);
+        }
+
+        [Fact]
+        public void SendDataCitrix_sends_chunks_with_the_transaction_header_then_an_end_marker()
+        {
+            TestChannel service = Open("TScheck");
+            byte[] data = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
+
+            Helper.SendDataCitrix(data);
+
+            List<byte[]> chunks = service.Replies;
+            Assert.Equal(new[] { 4996, 4996, 16, 8 }, chunks.Select(c => c.Length));
+            int transaction = BitConverter.ToInt32(chunks[0], 0);
+            Assert.InRange(transaction, 1000, 99999);
+            Assert.All(chunks, c => Assert.Equal(transaction, BitConverter.ToInt32(c, 0)));
+            Assert.Equal(data.Take(4992), chunks[0].Skip(4));
+            Assert.Equal(data.Skip(4992).Take(4992), chunks[1].Skip(4));
+            Assert.Equal(554795, BitConverter.ToInt32(chunks[3], 4));
+        }
+    }
+}
