@@ -587,6 +587,7 @@ namespace TSAddinInCS
             {
                 //Move to the first selected page for printing
                 MoveToNextPrintSelected(e);
+                if (e.Cancel) return;
 
                 TWLogging.ZalvaTra.Instance.Debug("PrintPage -> printing page number: " + _currentPrintingPage, TWLogging.LogLevel.INFO, true);
 
@@ -912,10 +913,12 @@ namespace TSAddinInCS
                 catch (Exception) { }
 
                 // If the last page of the job is not selected, printing stops here. HasMorePages
-                // false tells PrintDocument to end the job.
+                // false tells PrintDocument to end the job, and Cancel keeps it from printing the
+                // page it is on.
                 if (metafilePageInfo.IsLastPage)
                 {
                     e.HasMorePages = false;
+                    e.Cancel = true;
                     Marshal.FreeHGlobal(this._devMode);
                     return;
                 }

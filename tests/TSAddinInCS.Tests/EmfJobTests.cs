@@ -49,9 +49,19 @@ namespace TSAddinInCS.Tests
             return new[] { Page(1), Page(2), Page(3) };
         }
 
-        private static string[] SpooledPages()
+        private readonly string[] _spooledBefore = AllSpooledPages();
+
+        private static string[] AllSpooledPages()
         {
             return Directory.GetFiles(Path.GetTempPath()).Where(f => Path.GetFileName(f).StartsWith("TSPrintSpool\\") && f.EndsWith(".emf")).ToArray();
+        }
+
+        /// <summary>
+        /// The page files this test's jobs left in the spool folder.
+        /// </summary>
+        private string[] SpooledPages()
+        {
+            return AllSpooledPages().Except(_spooledBefore).ToArray();
         }
 
         [Fact]
@@ -135,6 +145,31 @@ namespace TSAddinInCS.Tests
                 Thread.Sleep(250);
             Assert.Empty(SpooledPages());
             Assert.Equal(-1, WaitForNewJob("PDF", before, 5));
+
+            var noPageDialog = WhenShown<TwPrintDialog>(form =>
+            {
+                Control<TextBox>(form, "textBoxPages").Text = "7";
+                Click(form, "twButtonPrint");
+            });
+            SendJob(channel, PrinterFunction.PRINTER_DIALOG, "", ThreePages());
+            Assert.NotNull(noPageDialog.Result);
+            // No page of the job prints; Mono still ends a cancelled document with a blank sheet.
+            int noPageJob = WaitForNewJob("PDF", before, 10);
+            Assert.True(noPageJob == -1 || IsBlank(noPageJob));
+            Assert.Empty(SpooledPages());
+        }
+
+        private static bool IsBlank(int job)
+        {
+            string image = Path.Combine(Path.GetTempPath(), "blank-check");
+            Run("pdftoppm", "-r 10 -gray -singlefile \"" + PdfOfJob(job) + "\" " + image);
+            byte[] pixels = File.ReadAllBytes(image + ".pgm");
+            File.Delete(image + ".pgm");
+            // the last width * height bytes after the PGM header
+            string[] header = System.Text.Encoding.ASCII.GetString(pixels, 0, 20).Split('\n');
+            string[] size = header[1].Split(' ');
+            int count = int.Parse(size[0]) * int.Parse(size[1]);
+            return pixels.Skip(pixels.Length - count).All(p => p > 250);
         }
 
         [Fact]
