@@ -5,7 +5,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using EmfParser;
+using Microsoft.Win32;
+using TwLanguage;
 using TSUniCli;
 using Xunit;
 
@@ -133,6 +136,39 @@ namespace TSAddinInCS.Tests
             Assert.Equal(data.Take(4992), chunks[0].Skip(4));
             Assert.Equal(data.Skip(4992).Take(4992), chunks[1].Skip(4));
             Assert.Equal(554795, BitConverter.ToInt32(chunks[3], 4));
+        }
+
+        [Fact]
+        public void The_language_file_named_in_the_registry_translates_controls_and_constants()
+        {
+            string original = TextConstants.PleaseSelectPrinterString;
+            string languageFile = ServerCommunication.GetInstallDirectory("Languages\\Test.lng");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(languageFile)));
+            File.WriteAllLines(languageFile, new[] { "Save=Speichern", original + "=Drucker für \"{0}\" wählen" });
+            Form form = new Form();
+            Button button = new Button { Text = "Save" };
+            Label fixedLabel = new Label { Text = "Save", Tag = "LocalizationDisabled" };
+            form.Controls.Add(button);
+            form.Controls.Add(fixedLabel);
+            try
+            {
+                LanguageManager.TranslateControls(form, RegistryLanguageProductId.TSPrintClient);
+                Assert.Equal("Save", button.Text);
+
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\QuaroRio\\TSPrint"))
+                    key.SetValue("Language", "Test");
+                LanguageManager.TranslateControls(form, RegistryLanguageProductId.TSPrintClient);
+                LanguageManager.TranslateConstantClass(typeof(TextConstants), RegistryLanguageProductId.TSPrintClient);
+
+                Assert.Equal("Speichern", button.Text);
+                Assert.Equal("Save", fixedLabel.Text);
+                Assert.Equal("Drucker für \"{0}\" wählen", TextConstants.PleaseSelectPrinterString);
+            }
+            finally
+            {
+                TextConstants.PleaseSelectPrinterString = original;
+                File.Delete(languageFile);
+            }
         }
     }
 }
