@@ -141,9 +141,7 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
                 if ((devModeFlag & DM_IN_PROMPT) != 0)
                 {
                     ApplyToSettings(dm, ps);
-                    Form owner = new Form();
-                    owner.TopMost = true;
-                    PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
+                    ShowPropertiesDialog(ps);
                     ApplyDevMode(DevModeFromSettings(ps), dm);
                 }
                 return DevModeToBytes(dm);
@@ -157,7 +155,14 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
                 PrinterSettings ps = GetPrinterSettings(printerName);
                 if (ps == null)
                     return;
-                Form owner = new Form();
+                ShowPropertiesDialog(ps);
+            }
+        }
+
+        private static void ShowPropertiesDialog(PrinterSettings ps)
+        {
+            using (Form owner = new Form())
+            {
                 owner.TopMost = true;
                 PrintEngine.OpenPrinterPropertiesDialog(ps, owner.Handle);
             }
