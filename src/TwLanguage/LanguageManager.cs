@@ -25,14 +25,10 @@ namespace TwLanguage
     {
         private const string LocalizationDisabled = "LocalizationDisabled";
 
-        private static string GetProductKey(RegistryLanguageProductId productId)
-        {
-            switch (productId)
-            {
-                default:
-                    return "Software\\QuaroRio\\TSPrint";
-            }
-        }
+        /// <summary>
+        /// The registry key of TSPrintClient, the one product there is.
+        /// </summary>
+        private const string ProductKey = "Software\\QuaroRio\\TSPrint";
 
         private static Dictionary<string, string> LoadTranslations(RegistryLanguageProductId productId)
         {
@@ -40,7 +36,7 @@ namespace TwLanguage
             try
             {
                 string language = null;
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(GetProductKey(productId)))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ProductKey))
                 {
                     if (key != null)
                         language = key.GetValue("Language") as string;

@@ -12,13 +12,10 @@ namespace SevenZip
     public abstract class SevenZipBase
     {
         /// <summary>
-        /// The native library path is kept for the caller's sake; SharpCompress needs none.
+        /// SharpCompress needs no native library, so the path is not used.
         /// </summary>
-        public static string LibraryPath { get; private set; }
-
         public static void SetLibraryPath(string libraryPath)
         {
-            LibraryPath = libraryPath;
         }
     }
 
