@@ -205,13 +205,13 @@ namespace EmfParser
 		if(pixelByteSize == 3)
 		{
 		    for (int y = 0; y < height; y++) {
-			int xIndex = 0; for (int x2 = 0; x2 < width; x2++) { pDst[y * dstStride + x2] = (byte)(0.299f * pSrc[y * srcStride + xIndex] + 0.587f * pSrc[y * srcStride + xIndex + 1] + 0.114f * pSrc[y * srcStride + xIndex + 2]); xIndex += 3; }
+			int xIndex = 0; for (int x2 = 0; x2 < width; x2++) { pDst[y * dstStride + x2] = (byte)(0.299f * pSrc[y * srcStride + xIndex + 2] + 0.587f * pSrc[y * srcStride + xIndex + 1] + 0.114f * pSrc[y * srcStride + xIndex]); xIndex += 3; }
 		    }
 		}
 		else
 		{
 		    for (int y = 0; y < height; y++) {
-			int xIndex = 0; for (int x2 = 0; x2 < width; x2++) { pDst[y * dstStride + x2] = (byte)((pSrc[y * srcStride + xIndex] / 255.0f) * (0.299f * pSrc[y * srcStride + xIndex + 1] + 0.587f * pSrc[y * srcStride + xIndex + 2] + 0.114f * pSrc[y * srcStride + xIndex + 3])); xIndex += 4; }
+			int xIndex = 0; for (int x2 = 0; x2 < width; x2++) { pDst[y * dstStride + x2] = (byte)((pSrc[y * srcStride + xIndex + 3] / 255.0f) * (0.299f * pSrc[y * srcStride + xIndex + 2] + 0.587f * pSrc[y * srcStride + xIndex + 1] + 0.114f * pSrc[y * srcStride + xIndex])); xIndex += 4; }
 		    }
 		}
 		bmp.UnlockBits(bmpData);

@@ -43,13 +43,22 @@ namespace TSAddinInCS.Tests
             Assert.True(darkConverted.GetPixel(1, 1).GetBrightness() < 0.2f);
         }
 
-        [Fact]
-        public void Converter_grayscale_weighs_the_colour_channels()
+        [Theory]
+        [InlineData(PixelFormat.Format24bppRgb)]
+        [InlineData(PixelFormat.Format32bppArgb)]
+        public void Converter_grayscale_weighs_the_colour_channels(PixelFormat format)
         {
-            Bitmap gray = Converter.ColorToGrayscale(Solid(Color.FromArgb(0, 0, 255)));
+            Bitmap colours = new Bitmap(3, 1, format);
+            colours.SetPixel(0, 0, Color.FromArgb(255, 0, 0));
+            colours.SetPixel(1, 0, Color.FromArgb(0, 255, 0));
+            colours.SetPixel(2, 0, Color.FromArgb(0, 0, 255));
+
+            Bitmap gray = Converter.ColorToGrayscale(colours);
 
             Assert.Equal(PixelFormat.Format8bppIndexed, gray.PixelFormat);
-            Assert.InRange(gray.GetPixel(0, 0).R, 74, 78);
+            Assert.InRange(gray.GetPixel(0, 0).R, 75, 77);
+            Assert.InRange(gray.GetPixel(1, 0).R, 149, 151);
+            Assert.InRange(gray.GetPixel(2, 0).R, 28, 30);
         }
 
         /// <summary>
