@@ -184,7 +184,16 @@ namespace EmfParser
 		
 		if(pixelFormat == PixelFormat.Format8bppIndexed)
 		{
+		    // Each palette colour becomes its own brightness, so the pixels keep their indexes.
+		    target.Dispose();
 		    target = (Bitmap)bmp.Clone();
+		    grayscalePalette = target.Palette;
+		    for (int i = 0; i < grayscalePalette.Entries.Length; i++)
+		    {
+			Color c = grayscalePalette.Entries[i];
+			int gray = (int)(0.299f * c.R + 0.587f * c.G + 0.114f * c.B);
+			grayscalePalette.Entries[i] = Color.FromArgb(255, gray, gray, gray);
+		    }
 		    target.Palette = grayscalePalette;
 		    return target;
 		}
@@ -195,7 +204,7 @@ namespace EmfParser
 		    case PixelFormat.Format24bppRgb : pixelByteSize = 3; break;
 		    case PixelFormat.Format32bppArgb : pixelByteSize = 4; break;
 		    case PixelFormat.Format32bppRgb : pixelByteSize = 4; break;
-		    default :  throw new System.InvalidOperationException("Image format not supported");
+		    default :  target.Dispose(); throw new System.InvalidOperationException("Image format not supported");
 		}
 		BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, pixelFormat);
 		BitmapData targetData = target.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);

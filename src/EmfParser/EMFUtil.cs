@@ -50,11 +50,13 @@ namespace EmfParser
         {
 	            jpgq = jpegquality;
 	            emfbytearay = metafileByteArray;
+	            emffile.Clear();
 	            emffile.AddRange(emfbytearay);
-	            var ms = new MemoryStream(File.ReadAllBytes(filename));
-	            var mf = new Metafile(ms);
+	            using var ms = new MemoryStream(File.ReadAllBytes(filename));
+	            using var mf = new Metafile(ms);
 	            metafileDelegate = MetafileCallback;
-	            var g = Graphics.FromImage(new Bitmap(10, 10));
+	            using var bmp = new Bitmap(10, 10);
+	            using var g = Graphics.FromImage(bmp);
 	            var dp = new Point(0, 0);
 	            g.EnumerateMetafile(mf, dp, metafileDelegate);
 	            waitEnumerateMetaFile.WaitOne(60000);
@@ -238,6 +240,8 @@ namespace EmfParser
 		                memfilewithimgbyte2.RemoveRange(0, 18);
 		                memfilewithimgbyte2.InsertRange(0, imageheaderarray);
 		                memoryfile.InsertRange(nextimageheaderoffset - imagesize, memfilewithimgbyte2);
+	                orimg.Dispose();
+	                reversedimage.Dispose();
 		            }
 	            return memoryfile.ToArray();
 	    }       
@@ -289,7 +293,7 @@ namespace EmfParser
         
         private ImageCodecInfo GetEncoder(ImageFormat format)
         {
-	            foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageDecoders()) {
+	            foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageEncoders()) {
 		                if (codec.FormatID == format.Guid) {
 			                    return codec;
 			                }
