@@ -60,10 +60,11 @@ namespace TSAddinInCS
 
         public void ReadFonts(string fileName)
         {
-            MemoryStream metaStream = new MemoryStream(File.ReadAllBytes(fileName));
-            Metafile metaFile = new Metafile(metaStream);
+            using MemoryStream metaStream = new MemoryStream(File.ReadAllBytes(fileName));
+            using Metafile metaFile = new Metafile(metaStream);
             _metafileDelegate = new Graphics.EnumerateMetafileProc(MetafileCallback);
-            Graphics g = Graphics.FromImage(new Bitmap(10, 10));
+            using Bitmap bitmap = new Bitmap(10, 10);
+            using Graphics g = Graphics.FromImage(bitmap);
             Point point = new Point(0, 0);
 
             g.EnumerateMetafile(metaFile, point, _metafileDelegate);
@@ -172,10 +173,10 @@ namespace TSAddinInCS
                             uint rootStrOffset = BitConverter.ToUInt32(ulRootStrOffset, 0);
                             if (rootStrOffset > dataSize) break;
 
-                            // Let's cache the font data.
+                            // Let's cache the font data, from rootStrOffset to the end of the record.
                             int sizeDataRead = (int)(dataSize - rootStrOffset);
-                            offsetValue = new byte[dataSize - sizeDataRead];
-                            Marshal.Copy((IntPtr)(data + sizeDataRead), offsetValue, 0, dataSize - (int)sizeDataRead);
+                            offsetValue = new byte[sizeDataRead];
+                            Marshal.Copy((IntPtr)(data + (int)rootStrOffset), offsetValue, 0, sizeDataRead);
 
                             FontHandler.AddEngineFont(offsetValue);
 

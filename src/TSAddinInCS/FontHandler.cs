@@ -75,8 +75,8 @@ namespace TSAddinInCS
                 // an HGlobal block made by the allocator callbacks.
                 if (MergeFontPackage(null, 0, fontData, (uint)fontData.Length, out outBuffer, out outBufferSize, out outWritten, 1, mergeFontProcAlloc, mergeFontProcReAlloc, mergeFontProcFree, IntPtr.Zero) == 0)
                 {
-                    byte[] result = new byte[outBufferSize];
-                    Marshal.Copy(outBuffer, result, 0, (int)outBufferSize);
+                    byte[] result = new byte[outWritten];
+                    Marshal.Copy(outBuffer, result, 0, (int)outWritten);
                     if (File.Exists(fontFilenameOnDisk)) File.Delete(fontFilenameOnDisk);
                     File.WriteAllBytes(fontFilenameOnDisk, result);
                     // The output block came from mergeFontProcAlloc (AllocHGlobal), so FreeHGlobal
@@ -191,8 +191,8 @@ namespace TSAddinInCS
                 // the file, so each later delta builds on every earlier one.
                 if (MergeFontPackage(baseData, (uint)baseData.Length, fontData, (uint)fontData.Length, out outBuffer, out outBufferSize, out outWritten, 2, mergeFontProcAlloc, mergeFontProcReAlloc, mergeFontProcFree, IntPtr.Zero) == 0)
                 {
-                    byte[] result = new byte[outBufferSize];
-                    Marshal.Copy(outBuffer, result, 0, (int)outBufferSize);
+                    byte[] result = new byte[outWritten];
+                    Marshal.Copy(outBuffer, result, 0, (int)outWritten);
                     if (File.Exists(fontFilenameOnDisk))
                     {
                         File.Delete(fontFilenameOnDisk);

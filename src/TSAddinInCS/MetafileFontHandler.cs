@@ -78,13 +78,14 @@ namespace TSAddinInCS
         {
             try
             {
-                var fileStream = new MemoryStream(File.ReadAllBytes(metafilePath));
-                var metafile = new Metafile(fileStream);
+                using var fileStream = new MemoryStream(File.ReadAllBytes(metafilePath));
+                using var metafile = new Metafile(fileStream);
                 var logPoint = new Point(0, 0);
                 _metafileDelegate = MetafileCallback;
                 _metafileFontList.Clear();
                 _metafileFontOffsetList.Clear();
-                Graphics drawGraphics = Graphics.FromImage(new Bitmap(10, 10));
+                using var drawBitmap = new Bitmap(10, 10);
+                using Graphics drawGraphics = Graphics.FromImage(drawBitmap);
 
                 drawGraphics.EnumerateMetafile(metafile, logPoint, _metafileDelegate);
                 // The wait handle starts signaled, so this first wait returns at once and does not
@@ -610,6 +611,11 @@ namespace TSAddinInCS
                         {
                             _loadedCacheFontList.Add(cacheFontInfo, MemFonts);
                         }
+                        else
+                        {
+                            // The file is loaded already; this second copy has no entry to unload it by.
+                            RemoveFontMemResourceEx(MemFonts);
+                        }
                         Marshal.FreeHGlobal(ptr);
                         continue;
                     }
@@ -696,8 +702,8 @@ namespace TSAddinInCS
                 // still exists for later delta merges and for name lookup.
                 if (retval == 0)
                 {
-                    byte[] fontMergeData = new byte[outputBuffer];
-                    Marshal.Copy(ptr, fontMergeData, 0, (int)outputBuffer);
+                    byte[] fontMergeData = new byte[outputBufferBytes];
+                    Marshal.Copy(ptr, fontMergeData, 0, (int)outputBufferBytes);
 
                     if (File.Exists(embeddedFontFile))
                     {
@@ -784,8 +790,8 @@ namespace TSAddinInCS
 
                 if (retval == 0)
                 {
-                    byte[] fontMergeData = new byte[outputBuffer];
-                    Marshal.Copy(ptr, fontMergeData, 0, (int)outputBuffer);
+                    byte[] fontMergeData = new byte[outputBufferBytes];
+                    Marshal.Copy(ptr, fontMergeData, 0, (int)outputBufferBytes);
 
                     string temporaryDeltaFontName = Guid.NewGuid().ToString();
 

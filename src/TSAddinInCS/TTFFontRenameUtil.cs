@@ -130,7 +130,7 @@ namespace TSAddinInCS
         /// <param name="retFontName"></param>
         public static void GetFontName(String fontFileName, ref String retFontName)
         {
-            using (FileStream fs = new FileStream(fontFileName, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fs = new FileStream(fontFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 int offset = Marshal.SizeOf(typeof(TT_OFFSET_TABLE));
                 int iiii = Marshal.SizeOf(typeof(TT_OFFSET_TABLE));
@@ -188,7 +188,7 @@ namespace TSAddinInCS
                             fs.Read(arrX, 0, record.uStringLength);
 
                             System.Text.Encoding theEnc;
-                            if (record.uEncodingID == 3 || record.uEncodingID == 1)
+                            if (record.uPlatformID == 0 || record.uPlatformID == 3 || record.uEncodingID == 3 || record.uEncodingID == 1)
                             {
                                 theEnc = System.Text.Encoding.BigEndianUnicode;
                             }
@@ -276,13 +276,13 @@ namespace TSAddinInCS
                             System.Text.Encoding theEnc;
                             string strName = "";
 
-                            if (record.uEncodingID == 3 || record.uEncodingID == 1) /*match MS windows encoding*/
+                            if (record.uPlatformID == 0 || record.uPlatformID == 3 || record.uEncodingID == 3 || record.uEncodingID == 1) /*match MS windows encoding*/
                             {
                                 theEnc = System.Text.Encoding.BigEndianUnicode;
                             }
                             else
                             {
-                                theEnc = System.Text.Encoding.UTF7;
+                                theEnc = System.Text.Encoding.UTF8;
                             }
 
                             strName = theEnc.GetString(arrX);
@@ -296,7 +296,8 @@ namespace TSAddinInCS
 
                             byte[] arrC = theEnc.GetBytes(fontName);
 
-                            Array.Copy(arrC, arrX, arrC.Length);
+                            // A shorter record, e.g. another language's name, takes as much of the name as it holds.
+                            Array.Copy(arrC, arrX, Math.Min(arrC.Length, arrX.Length));
 
                             uint dwPos = td.uOffset + record.uStringOffset + nt.uStorageOffset;
                             fs.Seek(dwPos, SeekOrigin.Begin);
