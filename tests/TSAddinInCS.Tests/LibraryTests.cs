@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using EmfParser;
@@ -46,12 +47,26 @@ namespace TSAddinInCS.Tests
         [Theory]
         [InlineData(PixelFormat.Format24bppRgb)]
         [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format8bppIndexed)]
         public void Converter_grayscale_weighs_the_colour_channels(PixelFormat format)
         {
+            Color[] rgb = { Color.FromArgb(255, 0, 0), Color.FromArgb(0, 255, 0), Color.FromArgb(0, 0, 255) };
             Bitmap colours = new Bitmap(3, 1, format);
-            colours.SetPixel(0, 0, Color.FromArgb(255, 0, 0));
-            colours.SetPixel(1, 0, Color.FromArgb(0, 255, 0));
-            colours.SetPixel(2, 0, Color.FromArgb(0, 0, 255));
+            if (format == PixelFormat.Format8bppIndexed)
+            {
+                // Pixel x holds palette index x.
+                ColorPalette palette = colours.Palette;
+                rgb.CopyTo(palette.Entries, 0);
+                colours.Palette = palette;
+                BitmapData data = colours.LockBits(new Rectangle(0, 0, 3, 1), ImageLockMode.WriteOnly, format);
+                System.Runtime.InteropServices.Marshal.Copy(new byte[] { 0, 1, 2 }, 0, data.Scan0, 3);
+                colours.UnlockBits(data);
+            }
+            else
+            {
+                for (int x = 0; x < 3; x++)
+                    colours.SetPixel(x, 0, rgb[x]);
+            }
 
             Bitmap gray = Converter.ColorToGrayscale(colours);
 
@@ -110,6 +125,44 @@ namespace TSAddinInCS.Tests
             Assert.NotEqual(name, newName);
             Assert.Equal(newName, renamed);
             File.Delete(copy);
+        }
+
+        private static byte[] BigEndian(params int[] words)
+        {
+            return words.SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray();
+        }
+
+        [Fact]
+        public void TrueType_names_are_read_by_platform_from_a_shared_file_and_renamed_in_records_of_any_length()
+        {
+            byte[] names = Concat(Encoding.ASCII.GetBytes("Symbol"), Encoding.BigEndianUnicode.GetBytes("Sy"), Encoding.BigEndianUnicode.GetBytes("Symbol"));
+            byte[] font = Concat(
+                BigEndian(1, 0, 1, 16, 0, 0),                                                  // version 1.0, one table
+                Encoding.ASCII.GetBytes("name"), BigEndian(0, 0, 0, 28, 0, 42 + names.Length), // checksum, offset, length
+                BigEndian(0, 3, 42),                                                           // three records, strings at 42
+                BigEndian(1, 0, 0, 1, 6, 0),                                                   // Macintosh Roman "Symbol"
+                BigEndian(3, 1, 0x407, 1, 4, 6),                                               // Windows Unicode, German "Sy"
+                BigEndian(3, 0, 0x409, 1, 12, 10),                                             // Windows symbol, English "Symbol"
+                names);
+            string path = Path.Combine(Path.GetTempPath(), "symbol-names.ttf");
+            File.WriteAllBytes(path, font);
+            string name = "";
+            string oldName = "";
+            string newName = "";
+            string renamed = "";
+
+            // Another reader shares the file for reading only, as with a font in use.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                TTFFontRenameUtil.GetFontName(path, ref name);
+            TTFFontRenameUtil.GenerateFontName(path, ref oldName, ref newName);
+            TTFFontRenameUtil.GetFontName(path, ref renamed);
+
+            Assert.Equal("Symbol", name);
+            Assert.Equal("Symbol", oldName);
+            Assert.Equal(6, newName.Length);
+            Assert.Equal(newName, renamed);
+            Assert.Equal(newName.Substring(0, 2), Encoding.BigEndianUnicode.GetString(File.ReadAllBytes(path), 70 + 6, 4));
+            File.Delete(path);
         }
 
         [Fact]
