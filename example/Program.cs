@@ -41,7 +41,7 @@ namespace TSAddinExample
 
         public void GetName(ref IntPtr name)
         {
-            name = Marshal.StringToHGlobalAuto(Name);
+            name = Marshal.StringToBSTR(Name);
         }
 
         public void Write(IntPtr data, int len)

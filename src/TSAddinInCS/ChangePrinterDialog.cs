@@ -54,7 +54,8 @@ namespace TSAddinInCS
         // Show the dialog
         public string ShowPrinterSelection(IWin32Window window)
         {
-            // Show the dialog
+            // Show the dialog; a choice from an earlier showing does not count
+            this.selectedprinter = "";
             ShowDialog(window);
 
             // Return the selected printer

@@ -77,6 +77,7 @@ namespace TSAddinInCS
                 // The unmanaged buffer is passed as-is with its total size, including the 4-byte
                 // prefix.
                 TSPrintAddin.unicli.WriteOnChannel("TSsend", intPtr, (uint)num);
+                Marshal.FreeHGlobal(intPtr);
 
             }
             catch (Exception ex)
@@ -121,10 +122,10 @@ namespace TSAddinInCS
                     multiplebyte = new byte[4996];
 
                     // to not read above the End position of the Zip File, to avoid IndexOutRangeOfArray
-                    if (rem < 4996) 
+                    if (rem < 4992) 
                     {
-                        len = rem;
-                        multiplebyte = new byte[rem];
+                        len = rem + 4;
+                        multiplebyte = new byte[rem + 4];
                     }
                  
                     //Copy the header to the Sending Bytes, to let the client know
@@ -152,9 +153,10 @@ namespace TSAddinInCS
                     
                    //Send Data through Citrix Channel
                     TSPrintAddin.SendData(intPtr, multiplebyte.Length);
+                    Marshal.FreeHGlobal(intPtr);
 
                     // After the last chunk, send a message to client to exit from the riceiving function
-                    if (i > gz.Length)
+                    if (i >= gz.Length)
                     {
                         //Header 
                         byte[] Data = new byte[8];
@@ -172,6 +174,7 @@ namespace TSAddinInCS
                         Marshal.WriteInt32(intPtr1, 0, newbytes.Length);
                         Marshal.Copy(newbytes, 0, new IntPtr(intPtr1.ToInt64()), newbytes.Length);
                         TSPrintAddin.SendData(intPtr1, Data.Length);
+                        Marshal.FreeHGlobal(intPtr1);
                     }
                 }
             }
@@ -232,6 +235,7 @@ namespace TSAddinInCS
                 file.Dispose();
 
                 TSPrintAddin.unicli.WriteOnChannel("TSsend", intPtr, (uint)num);
+                Marshal.FreeHGlobal(intPtr);
 
             }
             catch (Exception ex)

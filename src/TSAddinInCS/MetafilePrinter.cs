@@ -181,10 +181,11 @@ namespace TSAddinInCS
             static Queue _threadPool = new Queue();
             static bool _isStarted = false;
 
+            // Callers run one after another, so only one drainer runs at a time. Jobs added
+            // while it runs are picked up by the same loop or by the caller that waits next.
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             internal static void StartPrinterThread()
             {
-                // Only one drainer runs at a time. Jobs added while it runs are picked up by the
-                // same loop.
                 if (_isStarted == true)
                     return;
 
@@ -300,7 +301,7 @@ namespace TSAddinInCS
                     {
                         // The first page is only peeked through ToArray and stays in the queue for
                         // printing.
-                        MetafilePageInfo metafilePageInfo = (MetafilePageInfo)_emfPageQueue.ToArray().GetValue(0);
+                        MetafilePageInfo metafilePageInfo = (MetafilePageInfo)Queue.Synchronized(_emfPageQueue).ToArray().GetValue(0);
                         printDialog.MetaFileDocumentName = _documentName;
                         if (metafilePageInfo.IsImage)
                         {
@@ -319,7 +320,10 @@ namespace TSAddinInCS
 
                     DialogResult result = (new WindowPositionHandler()).ShowDialogExt(printDialog);
 
-                    // The preview image is detached from the dialog before printing continues.
+                    // The preview image is released and detached from the dialog before printing
+                    // continues, so its file can be deleted.
+                    if (printDialog.MetafilePreviewImage != null)
+                        printDialog.MetafilePreviewImage.Dispose();
                     printDialog.MetafilePreviewImage = null;
                     this._dialogPrintAsImage = printDialog.MetafilePrintAsImage;
 
@@ -398,7 +402,7 @@ namespace TSAddinInCS
                 return;
 
             // The unmanaged copy is kept for the rest of the job, because ChangeDevMode hands the
-            // pointer straight to SetHdevmode.
+            // pointer straight to SetHdevmode; FreeDevModeChanges frees it when the job ends.
             IntPtr wrappedDevMode = Marshal.AllocHGlobal(devMode.Length);
             Marshal.Copy(devMode, 0, wrappedDevMode, devMode.Length);
 
@@ -417,9 +421,9 @@ namespace TSAddinInCS
             int printTimeout = 60000;
             int waitInterval = 100;
 
-            // The loop keeps running until the last page is seen and the 60 second timeout has
-            // also passed. Pages that arrive late in that window are still deleted.
-            while (printCompleted == false || printTimeout > 0)
+            // The loop keeps running until the last page is seen or the 60 second timeout has
+            // passed.
+            while (printCompleted == false && printTimeout > 0)
             {
                 if (_emfPageQueue.Count > 0)
                 {
@@ -446,6 +450,7 @@ namespace TSAddinInCS
                 _fontHandler.UnloadFonts();
             }
             catch (Exception) { }
+            FreeDevModeChanges();
         }
 
         /// <summary>
@@ -480,6 +485,17 @@ namespace TSAddinInCS
             {
                 _fontHandler.UnloadFonts();
             }
+            FreeDevModeChanges();
+        }
+
+        /// <summary>
+        /// Frees the per-page DEVMODE copies that AddDevMode kept for the job.
+        /// </summary>
+        private void FreeDevModeChanges()
+        {
+            foreach (IntPtr devMode in _devModeChanged.Values)
+                Marshal.FreeHGlobal(devMode);
+            _devModeChanged.Clear();
         }
 
         /// <summary>
@@ -819,8 +835,11 @@ namespace TSAddinInCS
                     _pageWaitHandle.WaitOne();
                 }
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                TWLogging.ZalvaTra.Instance.Debug("PrintPage -> exception: " + ex.Message, TWLogging.LogLevel.INFO, true);
+                TWUIFramework.Forms.TwMessageBox.Show("Exception while printing page.\n\nMessage: " + ex.Message, "TSPrint Client Error");
+            }
         }
 
         /// <summary>
@@ -855,7 +874,7 @@ namespace TSAddinInCS
                 // With an empty queue, this waits for the producer before deciding. The decision
                 // depends on the IsLastPage flag of a page that may not have arrived yet.
                 _pageWaitHandle.WaitOne();
-                return HasNextPrintSelected(argCurrentPrintingPage);
+                return HasNextPrintSelected(argCurrentPrintingPage - 1);
             }
 
             if (IsPagePrintSelected(argCurrentPrintingPage, this._printRange) == true)
@@ -1153,14 +1172,14 @@ namespace TSAddinInCS
                         this.SaveMetafileAsJPEG(destFileName, ref tmpFilename);
 
                         MetafilePageInfo metafilePageInfoJpeg = new MetafilePageInfo(tmpFilename, IsFirstPage, IsLastPage, true);
-                        _emfPageQueue.Enqueue(metafilePageInfoJpeg);
+                        Queue.Synchronized(_emfPageQueue).Enqueue(metafilePageInfoJpeg);
 
                         TSPrintAddin.DeleteFile(destFileName);
                     }
                     else
                     {
                         MetafilePageInfo metafilePageInfo = new MetafilePageInfo(destFileName, IsFirstPage, IsLastPage);
-                        _emfPageQueue.Enqueue(metafilePageInfo);
+                        Queue.Synchronized(_emfPageQueue).Enqueue(metafilePageInfo);
                     }
                     
                     // The page handle is set after every enqueue to wake a waiting PrintPage. The
@@ -1190,14 +1209,14 @@ namespace TSAddinInCS
                         this.SaveMetafileAsJPEG(destFileName, ref tmpFilename);
 
                         MetafilePageInfo metafilePageInfoJpeg = new MetafilePageInfo(tmpFilename, IsFirstPage, IsLastPage, true);
-                        _emfPageQueue.Enqueue(metafilePageInfoJpeg);
+                        Queue.Synchronized(_emfPageQueue).Enqueue(metafilePageInfoJpeg);
 
                         TSPrintAddin.DeleteFile(destFileName);
                     }
                     else
                     {
                         MetafilePageInfo metafilePageInfo = new MetafilePageInfo(destFileName, IsFirstPage, IsLastPage);
-                        _emfPageQueue.Enqueue(metafilePageInfo);
+                        Queue.Synchronized(_emfPageQueue).Enqueue(metafilePageInfo);
                     }
 
                     _pageWaitHandle.Set();

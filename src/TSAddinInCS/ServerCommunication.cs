@@ -63,6 +63,7 @@ namespace TSAddinInCS
                 IntPtr pLen = Marshal.AllocHGlobal(4);
                 Marshal.WriteInt32(pLen, 0, 0);
                 TSPrintAddin.SendData(pLen, 4);
+                Marshal.FreeHGlobal(pLen);
             }
             else
             {
@@ -75,6 +76,10 @@ namespace TSAddinInCS
                 catch (Exception ex)
                 {
                     TWUIFramework.Forms.TwMessageBox.Show(ex.Message + "\n\n" + ex.StackTrace, "TSPrint Print Error!", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pRxDataLen);
                 }
             }
         }
@@ -91,6 +96,8 @@ namespace TSAddinInCS
                 Marshal.Copy(data, 0, pRxData, data.Length);
                 TSPrintAddin.SendData(pRxDataLen, 4);
                 TSPrintAddin.SendData(pRxData, data.Length);
+                Marshal.FreeHGlobal(pRxDataLen);
+                Marshal.FreeHGlobal(pRxData);
             }
             else
             {
@@ -115,6 +122,11 @@ namespace TSAddinInCS
                     ZalvaTra.Instance.Debug("SendResponse, stack trace: " + ex.Message, LogLevel.INFO, true);
                     ZalvaTra.Instance.Debug("SendResponse, stack trace: " + ex.StackTrace, LogLevel.INFO, true);
                     TWUIFramework.Forms.TwMessageBox.Show("Exception thrown.\nMessage: " + ex.Message + "\nTrace: " + ex.StackTrace, "TSPrint Client Error");
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pRxDataLen);
+                    Marshal.FreeHGlobal(pRxData);
                 }
             }
         }
@@ -497,7 +509,7 @@ namespace TSAddinInCS
                                 }
 
                                 var buff = TSAddinInCS.EMFSupport.PrinterMapping.PrinterManager.GetPrinterDocumentProperties(printerName, devMode, devModeType, devModeFlag);
-                                if (buff != null && buff.Length == 0)
+                                if (buff == null || buff.Length == 0)
                                 {
                                     buff = new byte[4];
                                 }
@@ -612,8 +624,9 @@ namespace TSAddinInCS
                                             functionParamStr, isRedirectedEMF);
                                     }
                                 }
-                                catch (Exception)
-                                {   
+                                catch (Exception ex)
+                                {
+                                    ZalvaTra.Instance.Debug("SET_PRINTER_FUNCTION, message: " + ex.Message, LogLevel.INFO, true);
                                 }
                             }
 

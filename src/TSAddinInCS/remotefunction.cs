@@ -138,7 +138,9 @@ namespace TSAddinInCS
                 case "version":
                     break;
                 default:
-                    threadexchange.defaultprinter = firstpacketstr;
+                    // A command that one of the branches above took is no printer name.
+                    if (threadexchange.metodaispisa != firstpacketstr && !firstpacketstr.Contains("<$PN$>") && !firstpacketstr.Contains("printpropertiesx"))
+                        threadexchange.defaultprinter = firstpacketstr;
                     break;
             }
         }

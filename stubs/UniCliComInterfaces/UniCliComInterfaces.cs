@@ -23,7 +23,7 @@ namespace UniCliComInterfaces
     {
         void SetListener(IComCommunicatorChannelListener listener);
         /// <summary>
-        /// Hands back the channel name as a string pointer that Marshal.PtrToStringAuto reads.
+        /// Hands back the channel name as a BSTR, which the caller frees.
         /// </summary>
         void GetName(ref IntPtr name);
         void Write(IntPtr data, int len);

@@ -35,6 +35,7 @@ namespace TSAddinInCS.URL {
                     }
                 };
                 pStart.Start();
+                pStart.Dispose();
             } catch (Exception ex) {
                 ZalvaTra.Instance.Debug("URLAction exception: " + ex.Message, LogLevel.INFO);
             }

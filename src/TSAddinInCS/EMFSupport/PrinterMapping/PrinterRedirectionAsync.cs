@@ -33,16 +33,18 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
         }
 
         /// <summary>
-        /// Each call starts a new thread and replaces the shared queue, so entries not yet read
-        /// from an earlier run are dropped.
+        /// Each call replaces the shared queue and starts a new thread, so entries not yet read
+        /// from an earlier run are dropped. The flag is set before the thread starts, so a GetNext
+        /// right after Start answers pending.
         /// </summary>
         internal void Start(string redirectionType)
         {
+            running = true;
+            lock (queueLock)
+                redirectPrinterQueue = new Queue<string>();
             new Thread(() =>
             {
                 ZalvaTra.Instance.Debug("PrinterRedirectionAsync started, type: " + redirectionType);
-                running = true;
-                redirectPrinterQueue = new Queue<string>();
                 // An unrecognised type queues nothing, and GetNext then reports not running once
                 // the flag clears.
                 if(redirectionType.Contains("Use Client Settings"))
@@ -102,16 +104,22 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
                 // printerName is declared inside foreach, so each lambda captures its own value.
                 Thread printerThread = new Thread(() =>
                 {
-                    byte[] printerCapabilityBytes = PrinterManager.GetPrinterCapabilities(printerName);
-                    byte[] devModeBytes = PrinterManager.GetPrinterDefaultDevMode(printerName);
-                    ZalvaTra.Instance.Debug("PrepareAllPrinters, printerName: " + printerName);
-                    // An exception here is not caught and would fault the worker thread; only Join
-                    // is guarded below.
-                    if (printerCapabilityBytes.Length != 0 && devModeBytes.Length != 0)
+                    // A printer whose query throws is logged and left out; the others go on.
+                    try
                     {
-                        ClientPrinterData printerData = new ClientPrinterData(printerName, printerCapabilityBytes, devModeBytes, IsDefaultPrinter(printerName));
-                        lock (queueLock)
-                            redirectPrinterQueue.Enqueue(printerData.ToXML());
+                        byte[] printerCapabilityBytes = PrinterManager.GetPrinterCapabilities(printerName);
+                        byte[] devModeBytes = PrinterManager.GetPrinterDefaultDevMode(printerName);
+                        ZalvaTra.Instance.Debug("PrepareAllPrinters, printerName: " + printerName);
+                        if (printerCapabilityBytes.Length != 0 && devModeBytes.Length != 0)
+                        {
+                            ClientPrinterData printerData = new ClientPrinterData(printerName, printerCapabilityBytes, devModeBytes, IsDefaultPrinter(printerName));
+                            lock (queueLock)
+                                redirectPrinterQueue.Enqueue(printerData.ToXML());
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ZalvaTra.Instance.Debug("PrepareAllPrinters, printerName: " + printerName + ", message: " + ex.Message);
                     }
                 });
                 printerThread.Start();
@@ -153,15 +161,22 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
                 {
                     Thread printerThread = new Thread(() =>
                     {
-                        byte[] printerCapabilityBytes = PrinterManager.GetPrinterCapabilities(printerName);
-                        byte[] devModeBytes = PrinterManager.GetPrinterDefaultDevMode(printerName);
-                        ZalvaTra.Instance.Debug("PrepareClientSelectedPrinters, printerName: " + printerName);
-
-                        if (printerCapabilityBytes.Length != 0 && devModeBytes.Length != 0)
+                        try
                         {
-                            ClientPrinterData printerData = new ClientPrinterData(printerName, printerCapabilityBytes, devModeBytes, IsDefaultPrinter(printerName));
-                            lock (queueLock)
-                                redirectPrinterQueue.Enqueue(printerData.ToXML());
+                            byte[] printerCapabilityBytes = PrinterManager.GetPrinterCapabilities(printerName);
+                            byte[] devModeBytes = PrinterManager.GetPrinterDefaultDevMode(printerName);
+                            ZalvaTra.Instance.Debug("PrepareClientSelectedPrinters, printerName: " + printerName);
+
+                            if (printerCapabilityBytes.Length != 0 && devModeBytes.Length != 0)
+                            {
+                                ClientPrinterData printerData = new ClientPrinterData(printerName, printerCapabilityBytes, devModeBytes, IsDefaultPrinter(printerName));
+                                lock (queueLock)
+                                    redirectPrinterQueue.Enqueue(printerData.ToXML());
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ZalvaTra.Instance.Debug("PrepareClientSelectedPrinters, printerName: " + printerName + ", message: " + ex.Message);
                         }
                     });
                     printerThread.Start();
@@ -220,15 +235,15 @@ namespace TSAddinInCS.EMFSupport.PrinterMapping
                     String printerData = redirectPrinterQueue.Dequeue();
                     return Encoding.Unicode.GetBytes(printerData);
                 }
-            }
-            // This check runs outside the lock, so a printer queued just after the dequeue attempt
-            // is returned on the next call.
-            if(running && redirectPrinterQueue.Count == 0)
-            {
-                ZalvaTra.Instance.Debug("Read printer data thread is pending.");
-                // Pending tells the caller to ask again; not running means the list is finished or
-                // was never started.
-                return Encoding.Unicode.GetBytes("PRINTER_THREAD_PENDING");
+                // This check runs inside the lock, so no printer can be queued between the
+                // dequeue attempt and the flag being read.
+                if(running && redirectPrinterQueue.Count == 0)
+                {
+                    ZalvaTra.Instance.Debug("Read printer data thread is pending.");
+                    // Pending tells the caller to ask again; not running means the list is finished or
+                    // was never started.
+                    return Encoding.Unicode.GetBytes("PRINTER_THREAD_PENDING");
+                }
             }
             ZalvaTra.Instance.Debug("Read printer data thread is not running.");
             return Encoding.Unicode.GetBytes("PRINTER_THREAD_NOT_RUNNING");
