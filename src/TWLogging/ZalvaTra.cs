@@ -386,7 +386,8 @@ namespace TWLogging
             string publicOnlyKeyXML = @"<RSAKeyValue><Modulus>4P7ckXZ5aL9rNocH2K62nR9aDVTipkhZu3WpvsiDSji3NaASWCx03Et5Peu16rNDWKZ4VRWyoEAFSppqhgtOHXL3NTWgeMuznyF2j+PITcZMHMHMtrfkOLt+u7zhP5gHAdOa/LtkqzA03DgVyFRFcIJLo7s10faIy1fUI5HoeFg9mw3JmmH5X0jkOOlB6dCuNjI28azm2VnZJkkVaJHB3gtL6xCpXrENJu1rjGofbiAMutMx4FIXVa9lOznPBi4xD3NUZeJXiakhKdpVo6vI34CHgV4D/VTIJwa0Q4I1jlg7+3zH9aqrpnku6+0nlSQmATWN61Oz3IykK7rbWUZsGQiYg7MfLbmnC6z1VnniIdXjNLkq0d/tSDiMkeEc64rG6ISLSchSDrYEY8TH4pd2+6Jj+4ZGSboSpmHzPBtAcHoLoMucI3HS14u9YE3fG3R4bs0tU2MGaGasdb9jkWDECxjkGfpRdkJlrKL3i7ygpFxf4vpppkzv9tWs6Y4w87qSUNIY+1jVW7/mGVYDHVhcYvD2f2AEgY6aArc0iDyEvo8NqgeA+zZWSWjDedAcdmYwSlE1Az1/lPaQFbaBrLKdcQjaDvTmphX7dxv65ypyYDu0KG4REN6Hwn0a6Bs+7dCC6qw/DDu3b8alcgJlybXnv2bxsLG5o12kmtN+eEPef2aKuoIZoa5ixnw+Bgx+FsQDphOYFp8enNVLTjsrp6Vy3edFKTcFSkOFiLryBSYbE9uutjvp2sgN/80PIgk1oAuf65Yo+zb157Db2SsU4Tp+qW3LFa1sRpBZAxNvKs+uxupQxKYGEviQkNJ64m70lkupoq6ed0fJlfxmcRdvPLwfCQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
             byte[] dataToEncrypt = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
             // FromXmlString replaces the key generated for this size with the built-in public key.
-            // RSA encrypts a single block, so an entry longer than the key's OAEP limit throws.
+            // RSA encrypts a single block, so a text longer than the key's OAEP limit throws;
+            // Write hands longer entries over in pieces.
             using (var RSA = new System.Security.Cryptography.RSACryptoServiceProvider(5120))
             {
                 try
@@ -521,14 +522,25 @@ namespace TWLogging
                     // Pads the level and PID to eight columns; "[INFO]" becomes "[INFO]  ".
                     string sMessageStart = string.Format("{0,-8}", "[" + LogLevelToString(logLevel) + "]");
                     string sPID = string.Format("{0,-8}", "[" + Process.GetCurrentProcess().Id + "]");
-                    string mandatoryFieldsLog = currentDateTime.ToString("dd/MM/yyyy hh:mm:ss.ffff") + " " + sPID + sMessageStart + "[" + module + "] -> ";
+                    string mandatoryFieldsLog = currentDateTime.ToString("dd/MM/yyyy HH:mm:ss.ffff") + " " + sPID + sMessageStart + "[" + module + "] -> ";
                     string messageToLog = mandatoryFieldsLog + message + GetThreadInfo();
 
-                    // Normal entries are written as one Base64 RSA ciphertext line whenever no
+                    // Normal entries are written as Base64 RSA ciphertext lines whenever no
                     // valid private key was found; debug entries stay plain.
                     if (!_Settings.IsDebug && !isDebug && !_Settings.IsValidKey)
                     {
-                        messageToLog = ZalvaTra.Encrypt(mandatoryFieldsLog + message + GetThreadInfo());
+                        // One RSA block holds at most 598 bytes, so a longer entry is encrypted as
+                        // several lines of up to 598 bytes each.
+                        string plainEntry = mandatoryFieldsLog + message + GetThreadInfo();
+                        messageToLog = "";
+                        while (plainEntry.Length > 0)
+                        {
+                            int take = Math.Min(598, plainEntry.Length);
+                            while (Encoding.UTF8.GetByteCount(plainEntry.Substring(0, take)) > 598)
+                                take--;
+                            messageToLog += (messageToLog.Length > 0 ? Environment.NewLine : "") + ZalvaTra.Encrypt(plainEntry.Substring(0, take));
+                            plainEntry = plainEntry.Substring(take);
+                        }
                     }
                     if (_Settings.ShowInConsoleProp)
                         Console.WriteLine(messageToLog);
@@ -760,7 +772,9 @@ namespace TWLogging
             string entryData = LogsDirectory + "\\user-" + 0 + ".log";
             try
             {
-                string[] LogFiles = Directory.GetFiles(LogsDirectory, pattern);
+                // "name-*.log" also matches the debug files "name-N.dbg.log"; they are left out
+                // unless the pattern asks for debug files.
+                string[] LogFiles = Array.FindAll(Directory.GetFiles(LogsDirectory, pattern), f => pattern.EndsWith(".dbg.log") || !f.EndsWith(".dbg.log"));
                 DateTime[] creationTimes = new DateTime[LogFiles.Length];
                 for (int i = 0; i < LogFiles.Length; i++)
                 {
@@ -790,8 +804,9 @@ namespace TWLogging
             if (_Settings !=null &&
                 _Settings.ExcludedModules != null)
             {
-                // Matching ignores case but not spaces: "a, b" holds the entry " b".
-                foreach (string b in _Settings.ExcludedModules.ToLower().Split(','))
+                // Matching ignores case but not spaces: "a, b" holds the entry " b". Empty entries
+                // name no module.
+                foreach (string b in _Settings.ExcludedModules.ToLower().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (b.Equals(module.ToLower()))
                         return true;
@@ -808,10 +823,9 @@ namespace TWLogging
         private bool IsModuleIncluded(string module)
         {
             if (_Settings != null &&
-                _Settings.IncludedModules !=null)
+                !String.IsNullOrEmpty(_Settings.IncludedModules))
             {
-                // An empty list splits into one empty entry, which matches only an empty module
-                // name; only a null list includes every module.
+                // A null or empty list goes to the branch below, which includes every module.
                 foreach (string b in _Settings.IncludedModules.ToLower().Split(','))
                 {
                     if (b.Equals(module.ToLower()))
