@@ -50,7 +50,9 @@ namespace TSUniCli
 				// GetName receives the BSTR by ref and may replace the pointer; only the returned
 				// pointer is read.
 				ch.GetName(ref bstrChName);
-				string s = System.Runtime.InteropServices.Marshal.PtrToStringAuto(bstrChName);
+				string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(bstrChName);
+				// The returned BSTR is the caller's to free.
+				System.Runtime.InteropServices.Marshal.FreeBSTR(bstrChName);
 
                 return s;
 	        }
@@ -188,10 +190,19 @@ namespace TSUniCli
 
 		void IComCommunicator.OnCloseChannel(IComCommunicatorChannel pCh)
 		{
-            // The listener entry stays in the list; only the server communication instance kept
-            // for this name is dropped.
+            // The listener and the server communication instance kept for this name are dropped,
+            // so a channel reopened under the name is served by its new listener.
             string s = ComCommunicatorChannelListener.GetChannelName(pCh);
             ZalvaTra.Instance.Debug("OnCloseChannel " + s);
+            try
+            {
+                s_mutex.WaitOne();
+                DeleteOldListener(s);
+            }
+            finally
+            {
+                s_mutex.ReleaseMutex();
+            }
             TSAddinInCS.ServerCommunication.DeleteInstance(s);
 		}
         #endregion

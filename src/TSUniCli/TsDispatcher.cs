@@ -149,12 +149,15 @@ namespace TSUniCli
         public static TsDispatcher MakeDispatcher()
         {
             TsDispatcher dispatcher = null;
-            if (cache.TryGetValue(Thread.CurrentThread, out dispatcher))
-                return dispatcher;
+            lock (cache)
+            {
+                if (cache.TryGetValue(Thread.CurrentThread, out dispatcher))
+                    return dispatcher;
 
-            dispatcher = new TsDispatcher();
+                dispatcher = new TsDispatcher();
 
-            cache[Thread.CurrentThread] = dispatcher;
+                cache[Thread.CurrentThread] = dispatcher;
+            }
 
             return dispatcher;
 
