@@ -40,7 +40,7 @@ namespace TSAddinInCS.Tests
 
         public void GetName(ref IntPtr name)
         {
-            name = Marshal.StringToHGlobalAuto(Name);
+            name = Marshal.StringToBSTR(Name);
         }
 
         public void Write(IntPtr data, int len)

@@ -138,6 +138,23 @@ namespace TSAddinInCS.Tests
             Assert.NotNull(printDialog.Result);
             Assert.Equal(2, PdfPages(job));
 
+            // The second page arrives after the first has printed, while the next one is awaited.
+            WhenShown<TwPrintDialog>(form =>
+            {
+                Control<TextBox>(form, "textBoxPages").Text = "1-2";
+                Click(form, "twButtonPrint");
+            });
+            int late = Interlocked.Increment(ref _jobId);
+            channel.Ask(late, TSPrintDefinesAddinCSharp.SET_PRINTER_FUNCTION, Function(PrinterFunction.PRINTER_DIALOG, ""), 0);
+            channel.Ask(late, TSPrintDefinesAddinCSharp.SETDEVICEMODE, new byte[0], 0);
+            channel.Ask(late, TSPrintDefinesAddinCSharp.SENDAUTOSETTINGSPDF, Page(1), 0);
+            Thread.Sleep(3000);
+            channel.Ask(late, TSPrintDefinesAddinCSharp.SENDAUTOSETTINGSEMF, Page(2), 0);
+            channel.Ask(late, TSPrintDefinesAddinCSharp.SENDEMFTOCLIENTORDER, Page(3), 0);
+            job = WaitForNewJob("PDF", before);
+            before.Add(job);
+            Assert.Equal(2, PdfPages(job));
+
             var cancelDialog = WhenShown<TwPrintDialog>(form => Click(form, "twButtonCancel"));
             SendJob(channel, PrinterFunction.PRINTER_DIALOG, "", ThreePages());
             Assert.NotNull(cancelDialog.Result);

@@ -182,22 +182,23 @@ namespace TSAddinInCS.Tests
             Assert.NotSame(dispatcher, other);
         }
 
-        [Fact]
-        public void SendDataCitrix_sends_chunks_with_the_transaction_header_then_an_end_marker()
+        [Theory]
+        [InlineData(10000, new[] { 4996, 4996, 20, 8 })]
+        [InlineData(9984, new[] { 4996, 4996, 8 })]
+        public void SendDataCitrix_sends_chunks_with_the_transaction_header_then_an_end_marker(int length, int[] chunkLengths)
         {
             TestChannel service = Open("TScheck");
-            byte[] data = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
+            byte[] data = Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
 
             Helper.SendDataCitrix(data);
 
             List<byte[]> chunks = service.Replies;
-            Assert.Equal(new[] { 4996, 4996, 16, 8 }, chunks.Select(c => c.Length));
+            Assert.Equal(chunkLengths, chunks.Select(c => c.Length));
             int transaction = BitConverter.ToInt32(chunks[0], 0);
             Assert.InRange(transaction, 1000, 99999);
             Assert.All(chunks, c => Assert.Equal(transaction, BitConverter.ToInt32(c, 0)));
-            Assert.Equal(data.Take(4992), chunks[0].Skip(4));
-            Assert.Equal(data.Skip(4992).Take(4992), chunks[1].Skip(4));
-            Assert.Equal(554795, BitConverter.ToInt32(chunks[3], 4));
+            Assert.Equal(data, chunks.Take(chunks.Count - 1).SelectMany(c => c.Skip(4)));
+            Assert.Equal(554795, BitConverter.ToInt32(chunks.Last(), 4));
         }
 
         [Fact]

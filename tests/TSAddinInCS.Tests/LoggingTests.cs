@@ -93,6 +93,29 @@ namespace TSAddinInCS.Tests
         }
 
         [Fact]
+        public void An_empty_excluded_list_leaves_the_default_module_in()
+        {
+            StartWithLogging("ExcludedModules=\n");
+
+            ZalvaTra.Instance.Debug("default module line");
+
+            Assert.Contains(Lines(_user + "-0.dbg.log"), l => l.EndsWith("[] -> default module line"));
+        }
+
+        [Fact]
+        public void A_long_entry_is_encrypted_over_several_lines()
+        {
+            StartWithLogging();
+            int before = Lines(_user + "-0.log").Length;
+
+            ZalvaTra.Instance.Write(new string('x', 1000));
+
+            string[] lines = Lines(_user + "-0.log");
+            Assert.True(lines.Length - before > 1);
+            Assert.All(lines, l => Convert.FromBase64String(l));
+        }
+
+        [Fact]
         public void A_full_file_rotates_to_the_next_index()
         {
             StartWithLogging();

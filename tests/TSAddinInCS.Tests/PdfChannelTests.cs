@@ -80,8 +80,10 @@ namespace TSAddinInCS.Tests
             SendFile("two-pages.pdf");
             int networkJob = WaitForNewJob("Office", onOffice);
             onOffice.Add(networkJob);
-            // A printer the server named becomes the default; a name that is no printer does not.
+            // A printer the server named becomes the default; a name that is no printer, or a
+            // command, does not.
             Command("Office");
+            Command("networkprinter<$PN$>PDF");
             Command("default");
             SendFile("two-pages.pdf");
             int namedJob = WaitForNewJob("Office", onOffice);

@@ -22,14 +22,20 @@ namespace TSAddinInCS.Tests
         }
 
         [Fact]
-        public void Closing_a_channel_drops_its_server_communication()
+        public void Closing_a_channel_drops_its_server_communication_and_a_reopened_one_answers()
         {
             TestChannel channel = Open("TSEMFD7");
             ServerCommunication before = ServerCommunication.GetInstance("TSEMFD7");
+            TestChannel service = Open("TScheck");
 
             Communicator.OnCloseChannel(channel);
+            Communicator.OnCloseChannel(service);
+            TestChannel reopened = Open("TScheck");
+            Open("TSEMF").Ask(1, TSPrintDefinesAddinCSharp.GETVERSION);
 
             Assert.NotSame(before, ServerCommunication.GetInstance("TSEMFD7"));
+            Assert.Empty(service.Replies);
+            Assert.Equal(2, reopened.Replies.Count);
         }
 
         [Fact]
