@@ -240,8 +240,8 @@ namespace EmfParser
 		                memfilewithimgbyte2.RemoveRange(0, 18);
 		                memfilewithimgbyte2.InsertRange(0, imageheaderarray);
 		                memoryfile.InsertRange(nextimageheaderoffset - imagesize, memfilewithimgbyte2);
-	                orimg.Dispose();
-	                reversedimage.Dispose();
+		                orimg.Dispose();
+		                reversedimage.Dispose();
 		            }
 	            return memoryfile.ToArray();
 	    }       
